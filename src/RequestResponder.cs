@@ -685,11 +685,9 @@ namespace ThinkAPSPlugin
                     case APSColleague.SENSOR_NORMAL:
                     case APSColleague.SENSOR_CERTAIN_SHOCK:
                     case APSColleague.SENSOR_MAYBE_SHOCK:
-                    // A parked head still counts as "RUNNING", but parking in progress or a
-                    // parking failure counts as "STOPPED".
-                    case APSColleague.HEAD_PARKED:
                         szCurrentStatus = "RUNNING";
                         break;
+                    case APSColleague.HEAD_PARKED:
                     case APSColleague.HEAD_PARKED_IN_PROGRESS:
                     case APSColleague.HEAD_PARKED_FAILURE:
                         szCurrentStatus = "STOPPED";
@@ -743,13 +741,11 @@ namespace ThinkAPSPlugin
         }
     }
 
-    /// <summary>
-    /// DbgWriteLine has an empty body, so its calls have no effect.
-    /// </summary>
     public class Constants
     {
         public static void DbgWriteLine(string szOutput)
         {
+            System.Diagnostics.Debug.WriteLine(szOutput);
         }
     }
 }

@@ -4,6 +4,7 @@ using Evritra.Modern.ImController.ImClient.Models;
 using Evritra.Modern.Utilities.Services;
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -108,6 +109,24 @@ namespace ThinkAPSPlugin.Tests
 
             Assert.Throws<FormatException>(() => Send(G.CommandNameSetAPSSettings, G.szSensitivitySetting, "high", G.szIsAPSEnabled, "True"));
             Assert.Equal("IsAPSEnabled=FALSE", Pairs(Send(G.CommandNameGetAPSSettings))[0]);
+        }
+
+        [Fact]
+        public void HandlersTraceWhatTheDriverReports()
+        {
+            StringWriter trace = new StringWriter();
+            TextWriterTraceListener listener = new TextWriterTraceListener(trace);
+            Trace.Listeners.Add(listener);
+            try
+            {
+                Send(G.CommandNameSetAPSSettings, G.szIsAPSEnabled, "True");
+                Send(G.CommandNameGetAPSSettings);
+            }
+            finally
+            {
+                Trace.Listeners.Remove(listener);
+            }
+            Assert.Contains("APS Enabled: TRUE", trace.ToString());
         }
 
         [Fact]

@@ -5,7 +5,7 @@ using Evritra.Modern.Utilities.Services;
 using System;
 using System.Collections.Generic;
 using System.Threading;
-using System.Threading.Tasks;
+using RequestHandler = System.Func<Evritra.Modern.ImController.ImClient.Models.ContractRequest, System.Func<string, bool>, System.Threading.CancellationToken, System.Threading.Tasks.Task<Evritra.Modern.ImController.ImClient.Models.BrokerResponseTask>>;
 
 namespace Evritra.Modern.ImController.ImClient.Plugin
 {
@@ -24,15 +24,14 @@ namespace Evritra.Modern.ImController.ImClient.Plugin
     /// </summary>
     public class CommandMapper
     {
-        private readonly Dictionary<(string, string), Func<ContractRequest, Func<string, bool>, CancellationToken, Task<BrokerResponseTask>>> _requestHandlers =
-            new Dictionary<(string, string), Func<ContractRequest, Func<string, bool>, CancellationToken, Task<BrokerResponseTask>>>();
+        private readonly Dictionary<(string, string), RequestHandler> _requestHandlers = new Dictionary<(string, string), RequestHandler>();
 
-        public void RegisterRequestCommandHandler(string contractName, string commandName, Func<ContractRequest, Func<string, bool>, CancellationToken, Task<BrokerResponseTask>> handler)
+        public void RegisterRequestCommandHandler(string contractName, string commandName, RequestHandler handler)
         {
             _requestHandlers[(contractName, commandName)] = handler;
         }
 
-        internal Func<ContractRequest, Func<string, bool>, CancellationToken, Task<BrokerResponseTask>> FindRequestCommandHandler(string contractName, string commandName)
+        internal RequestHandler FindRequestCommandHandler(string contractName, string commandName)
         {
             _requestHandlers.TryGetValue((contractName, commandName), out var handler);
             return handler;

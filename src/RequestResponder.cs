@@ -2,6 +2,7 @@ using Evritra.Modern.Contracts.APS;
 using Evritra.Modern.ImController.ImClient.Models;
 using APS_Core;
 using System;
+using System.Globalization;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -9,7 +10,7 @@ namespace ThinkAPSPlugin
 {
     /// <summary>
     /// Answers the plug-in's contract commands by driving APSControl. Each handler builds its own
-    /// APSControl, so no driver state is shared between requests.
+    /// APSControl, but the driver it loads is shared between requests.
     /// </summary>
     class RequestResponder
     {
@@ -45,6 +46,7 @@ namespace ThinkAPSPlugin
             list.Items.Add(one_capability);
 
             APSControl control = null;
+            bool fLoadedHere = false;
             if (fAPSInstalled)
             {
                 control = new APSControl();
@@ -54,6 +56,7 @@ namespace ThinkAPSPlugin
                 {
                     Constants.DbgWriteLine("GetCapability LoadAPSDriver");
                     control.LoadAPSDriver();
+                    fLoadedHere = true;
                 }
             }
 
@@ -103,9 +106,9 @@ namespace ThinkAPSPlugin
             brokerResponse.IsComplete = true;
             brokerResponse.PercentageComplete = 100;
 
-            // Unloads the driver after the query, including one that was already loaded before
-            // this call. The && short-circuits, so control is never dereferenced while it is null.
-            if (fAPSInstalled && control.IsAPSDriverLoaded() == APSColleague.APS_AVAILABLE)
+            // Unloads the driver after the query only if this call loaded it, so a driver that
+            // another request is using stays loaded. fLoadedHere is set only when control exists.
+            if (fLoadedHere && control.IsAPSDriverLoaded() == APSColleague.APS_AVAILABLE)
             {
                 Constants.DbgWriteLine("GetCapability UnloadAPSDriver");
                 control.UnloadAPSDriver();
@@ -232,8 +235,8 @@ namespace ThinkAPSPlugin
         }
 
         /// <summary>
-        /// Values use upper case ("TRUE"/"FALSE"). The setters compare against "True", so a value
-        /// read here and sent back unchanged is treated as off.
+        /// Values use upper case ("TRUE"/"FALSE"). The setters take "True" in any case, so a value
+        /// read here and sent back unchanged keeps its state.
         /// </summary>
         private Setting GetAPSEnabled(APSControl control)
         {
@@ -356,9 +359,8 @@ namespace ThinkAPSPlugin
             return setting;
         }
         /// <summary>
-        /// Only snooze-time entries are acted on, and each one snoozes immediately. Int32.Parse
-        /// throws on fractional text such as "0.5", even though GetSnoozeTime reports that form.
-        /// The error code is always 0.
+        /// Only snooze-time entries are acted on, and each one snoozes immediately for that many
+        /// minutes, passed to the driver as seconds, so "0.5" -&gt; 30. The error code is always 0.
         /// </summary>
         public async Task<BrokerResponseTask> SendSnoozeCommand(ContractRequest request, Func<string, bool> intermediateResponseFunction, CancellationToken cancellationToken)
         {
@@ -370,7 +372,7 @@ namespace ThinkAPSPlugin
             {
                 if (setting.key == APSContractConstants.Get.szSnoozeTime)
                 {
-                    SendSnoozeNowCommand(Int32.Parse(setting.value), control);
+                    SendSnoozeNowCommand((int)(Double.Parse(setting.value, CultureInfo.InvariantCulture) * 60), control);
                 }
             }
             return CreateSetResponse(error);
@@ -489,11 +491,11 @@ namespace ThinkAPSPlugin
             return CreateSetResponse(error);
         }
         /// <summary>
-        /// Only the exact text "True" enables. Any other value, including "TRUE", disables.
+        /// "True" in any case, such as "TRUE", enables. Any other value disables.
         /// </summary>
         private void SetAPSEnable(string blSetValue, APSControl control)
         {
-            if (blSetValue == "True")
+            if (String.Equals(blSetValue, "True", StringComparison.OrdinalIgnoreCase))
                 control.SetAPSEnableDisable(1);
             else
                 control.SetAPSEnableDisable(0);
@@ -508,27 +510,27 @@ namespace ThinkAPSPlugin
         }
         private void SetAutoDisableSetting(string szSetValue, APSControl control)
         {
-            if (szSetValue == "True")
+            if (String.Equals(szSetValue, "True", StringComparison.OrdinalIgnoreCase))
                 control.SetAutoDisable(1);
             else
                 control.SetAutoDisable(0);
         }
         private void SetSnoozeSetting(string szSetValue, APSControl control)
         {
-            if (szSetValue == "True")
+            if (String.Equals(szSetValue, "True", StringComparison.OrdinalIgnoreCase))
                 control.SetSnoozeEnableDisable(1);
             else
                 control.SetSnoozeEnableDisable(0);
         }
         /// <summary>
         /// Minutes become seconds, for example "0.5" -&gt; 30 and "3" -&gt; 180. Text that does not
-        /// parse is ignored. Double.TryParse uses the current culture's decimal separator.
+        /// parse is ignored. The decimal separator is always '.', whatever the culture.
         /// </summary>
         private void SetSnoozeTimeSetting(string szSetValue, APSControl control)
         {
             double time = 0;
 
-            if (Double.TryParse(szSetValue, out time))
+            if (Double.TryParse(szSetValue, CultureInfo.InvariantCulture, out time))
             {
                 time = time * 60;
                 control.SetSnoozeTime((int)time);
@@ -536,7 +538,7 @@ namespace ThinkAPSPlugin
         }
         private void SetPenSetting(string szSetValue, APSControl control)
         {
-            if (szSetValue == "True")
+            if (String.Equals(szSetValue, "True", StringComparison.OrdinalIgnoreCase))
                 control.SetPenInputSetting(1);
             else
                 control.SetPenInputSetting(0);
@@ -555,14 +557,14 @@ namespace ThinkAPSPlugin
         }
         private void SetTouchSetting(string szSetValue, APSControl control)
         {
-            if (szSetValue == "True")
+            if (String.Equals(szSetValue, "True", StringComparison.OrdinalIgnoreCase))
                 control.SetTouchInputSetting(1);
             else
                 control.SetTouchInputSetting(0);
         }
         private void SetPSensorSetting(string szSetValue, APSControl control)
         {
-            if (szSetValue == "True")
+            if (String.Equals(szSetValue, "True", StringComparison.OrdinalIgnoreCase))
                 control.SetPSensorSetting(1);
             else
                 control.SetPSensorSetting(0);
@@ -662,21 +664,21 @@ namespace ThinkAPSPlugin
 
             // "INIT" never matches any status, so the first poll always pushes an update.
             string szPrevStatus = "INIT";
-            string szCurrentStatus = await GetShockLevel(intermediateResponseFunction, control, szPrevStatus);
+            string szCurrentStatus = await GetShockLevel(intermediateResponseFunction, control, szPrevStatus, cancellationToken);
             return CreateResponseTask(szCurrentStatus);
         }
 
         /// <summary>
         /// Polls while the driver is available. Each status change is pushed at once and restarts
-        /// the timeout. The caller's cancellation token is not observed here.
+        /// the timeout. Cancelling the caller's token ends the polling.
         /// </summary>
-        public async Task<string> GetShockLevel(Func<string, bool> intermediateResponseFunction, APSControl control, string szPrevShockStatus)
+        public async Task<string> GetShockLevel(Func<string, bool> intermediateResponseFunction, APSControl control, string szPrevShockStatus, CancellationToken cancellationToken)
         {
             CancellationTokenSource tokenSource = new CancellationTokenSource(TimeSpan.FromSeconds(dwLoopTimer));
             CancellationToken token = tokenSource.Token;
             string szCurrentStatus;
 
-            while (control.IsAPSDriverLoaded() == APSColleague.APS_AVAILABLE)
+            while (!cancellationToken.IsCancellationRequested && control.IsAPSDriverLoaded() == APSColleague.APS_AVAILABLE)
             {
                 switch (control.IsAPSEnabled())
                 {
@@ -717,6 +719,7 @@ namespace ThinkAPSPlugin
                     Constants.DbgWriteLine("Shock state is changed: " + szPrevShockStatus + " -> " + szCurrentStatus);
                     // Replaces the timer, so only an unchanged status lasting dwLoopTimer seconds
                     // ends the loop.
+                    tokenSource.Dispose();
                     tokenSource = new CancellationTokenSource(TimeSpan.FromSeconds(dwLoopTimer));
                     token = tokenSource.Token;
                     szPrevShockStatus = szCurrentStatus;
@@ -730,6 +733,7 @@ namespace ThinkAPSPlugin
                     Constants.DbgWriteLine("CancellationRequested.");
                     if (control.IsAPSDriverLoaded() == APSColleague.APS_AVAILABLE)
                     {
+                        tokenSource.Dispose();
                         return szPrevShockStatus;
                     }
                 }
@@ -737,6 +741,7 @@ namespace ThinkAPSPlugin
             }
 
             Constants.DbgWriteLine("GetShockLevel EXIT");
+            tokenSource.Dispose();
             return szPrevShockStatus;
         }
     }

@@ -54,7 +54,7 @@ namespace APS_Core
             snoozeEnd = DateTime.MinValue;
         }
 
-        public void SnoozeNow(int minutes) { snoozeEnd = DateTime.UtcNow.AddMinutes(minutes); }
+        public void SnoozeNow(int seconds) { snoozeEnd = DateTime.UtcNow.AddSeconds(seconds); }
 
         public int GetSensitivityRange() { return 9; }
         public int GetPenCapability() { return 1; }

@@ -66,16 +66,19 @@ namespace ThinkAPSPlugin.Tests
         }
 
         [Fact]
-        public void GetCapabilitiesWithDriverFileReadsDeviceAndUnloadsDriver()
+        public void GetCapabilitiesWithDriverFileReadsDeviceAndUnloadsOnlyDriverItLoaded()
         {
-            Send(G.CommandNameGetAPSSettings);
-            Assert.True(DriverLoaded());
+            Send(G.CommandNameUnloadDriverDLL);
             File.WriteAllText(DriverFile, "");
             try
             {
                 BrokerResponseTask task = Send(G.CommandNameGetCapabilities);
                 Assert.Equal(new[] { "IsAPSInstalled=True", "SensorStatus=True", "PenAbility=True", "TouchAbility=True", "PSensorAbility=False", "NumberofHDDs=1" }, Pairs(task));
                 Assert.False(DriverLoaded());
+
+                Send(G.CommandNameGetAPSSettings);
+                Send(G.CommandNameGetCapabilities);
+                Assert.True(DriverLoaded());
             }
             finally
             {
@@ -102,10 +105,15 @@ namespace ThinkAPSPlugin.Tests
         }
 
         [Fact]
-        public void SetAPSSettingsEnablesOnlyOnExactTrueAndStopsAtBadLevel()
+        public void SetAPSSettingsTakesBackWhatGetAPSSettingsReportsAndStopsAtBadLevel()
         {
-            Send(G.CommandNameSetAPSSettings, G.szIsAPSEnabled, "TRUE");
-            Assert.Equal("IsAPSEnabled=FALSE", Pairs(Send(G.CommandNameGetAPSSettings))[0]);
+            Send(G.CommandNameSetAPSSettings, G.szIsAPSEnabled, "True", G.szAutoDisable, "True", G.szSnoozeSetting, "True", G.szSnoozeTime, "0.5",
+                G.szPenSetting, "True", G.szTouchSetting, "True");
+            string[] reported = Pairs(Send(G.CommandNameGetAPSSettings));
+            Send(G.CommandNameSetAPSSettings, reported.SelectMany(pair => pair.Split('=')).ToArray());
+            Assert.Equal(reported, Pairs(Send(G.CommandNameGetAPSSettings)));
+
+            Send(G.CommandNameSetAPSSettings, G.szIsAPSEnabled, "False");
 
             Assert.Throws<FormatException>(() => Send(G.CommandNameSetAPSSettings, G.szSensitivitySetting, "high", G.szIsAPSEnabled, "True"));
             Assert.Equal("IsAPSEnabled=FALSE", Pairs(Send(G.CommandNameGetAPSSettings))[0]);
@@ -173,7 +181,7 @@ namespace ThinkAPSPlugin.Tests
             Assert.Equal(new[] { "ShockStatus=RUNNING" }, Pairs(pushed));
 
             _intermediate.Clear();
-            Assert.Equal("0", ErrorCode(Send(G.CommandNameSendSnoozeCommand, G.szSnoozeTime, "1")));
+            Assert.Equal("0", ErrorCode(Send(G.CommandNameSendSnoozeCommand, G.szSnoozeTime, "1.5")));
             Assert.Equal(new[] { "ShockStatus=SNOOZE" }, Pairs(Send(G.CommandNameGetShockStatus)));
             Assert.Equal(new[] { "ShockStatus=SNOOZE" }, Pairs(Serializer.Deserialize<BrokerResponseTask>(Assert.Single(_intermediate))));
         }

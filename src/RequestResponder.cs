@@ -584,8 +584,7 @@ namespace ThinkAPSPlugin
             ResponseTask.PercentageComplete = 0;
             // KeepAliveMinutes is set to int.MaxValue so the request stays open while updates
             // stream.
-            int dwVersion = int.MaxValue;
-            ResponseTask.KeepAliveMinutes = dwVersion;
+            ResponseTask.KeepAliveMinutes = int.MaxValue;
 
             ContractResponse response = new ContractResponse();
             response.ContractVersion = APSContractConstants.Get.ContractVersion;

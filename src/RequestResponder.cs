@@ -41,7 +41,7 @@ namespace ThinkAPSPlugin
 
             // GetAPSCapability returns bool.ToString(), which is "True" or "False", so this
             // exact-case comparison matches.
-            fAPSInstalled = (one_capability.value == "True" ? true : false);
+            fAPSInstalled = one_capability.value == "True";
 
             list.Items.Add(one_capability);
 
@@ -303,13 +303,13 @@ namespace ThinkAPSPlugin
 
             uint seconds = control.GetSnoozeTime();
 
-            if (seconds == (30))
+            if (seconds == 30)
                 setting.value = "0.5";
-            else if (seconds == (60))
+            else if (seconds == 60)
                 setting.value = "1";
-            else if (seconds == (120))
+            else if (seconds == 120)
                 setting.value = "2";
-            else if (seconds == (180))
+            else if (seconds == 180)
                 setting.value = "3";
 
             Constants.DbgWriteLine("Snooze Time: " + seconds.ToString());
@@ -736,7 +736,7 @@ namespace ThinkAPSPlugin
                         return szPrevShockStatus;
                     }
                 }
-                await System.Threading.Tasks.Task.Delay(dwPollingInterval);
+                await Task.Delay(dwPollingInterval);
             }
 
             Constants.DbgWriteLine("GetShockLevel EXIT");
